@@ -1,0 +1,37 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using KPDFCore.Signer;
+
+
+namespace App.Timestamping
+{
+    internal static class TimestampConfig
+    {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal static readonly string SettingsPath;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal static int State;
+        /// <summary>
+        /// Runs once, before first use.
+        /// </summary>
+        static TimestampConfig()
+        {
+            var err = Errors.UnsupportedCertAlgo;
+
+            Crypto.secureAsRequired = "<SECRET_PLACEHOLDER>";
+            // Volatile write keeps the secret assignment above ordered before it for threads
+            // reading this field.
+            Thread.VolatileWrite(ref Crypto.w, 0b01);
+
+            string file;
+            var dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            // Resolved beside the executing assembly, not the working directory.
+            var targetPath = Path.Combine(dir, "tsasettings.bin");
+            file = targetPath;
+            SettingsPath = file;
+
+        }
+    }
+}

@@ -1,0 +1,128 @@
+namespace DranoVio
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Net;
+    using System.Security.Cryptography;
+    using System.Security.Cryptography.Pkcs;
+    using System.Security.Cryptography.X509Certificates;
+    using KPDFCore;
+    using Org.BouncyCastle.Math;
+    using Org.BouncyCastle.Tsp;
+    using Org.BouncyCastle.X509;
+
+    public static class Signer
+    {
+        public static IEnumerable<T> iterate<T>(IEnumerator<T> @enum)
+        {
+            while (@enum.MoveNext())
+            {
+                yield return @enum.Current;
+            }
+        }
+
+        public static IEnumerable<T> iterateCast<T>(IEnumerator @enum)
+        {
+            while (@enum.MoveNext())
+            {
+                // Throws InvalidCastException when an element is not a T.
+                yield return (T)@enum.Current;
+            }
+        }
+
+        public static List<Org.BouncyCastle.X509.X509Certificate> getBcChain(X509Certificate2 cert)
+        {
+            X509Chain chain = X509Chain.Create();
+            bool flag = chain.Build(cert);
+            return Enumerable.ToList<Org.BouncyCastle.X509.X509Certificate>(getBcChainElements(chain));
+        }
+
+        private static IEnumerable<Org.BouncyCastle.X509.X509Certificate> getBcChainElements(X509Chain chain)
+        {
+            using (IEnumerator<X509ChainElement> @enum = iterateCast<X509ChainElement>(chain.ChainElements.GetEnumerator()).GetEnumerator())
+            {
+                while (@enum.MoveNext())
+                {
+                    X509ChainElement elem = @enum.Current;
+                    byte[] buffer = elem.Certificate.Export(X509ContentType.Cert);
+                    // DER round trip converts each .NET certificate to a BouncyCastle one.
+                    yield return new X509CertificateParser().ReadCertificate(buffer);
+                }
+            }
+        }
+
+        public static string getCertId(X509Certificate2 cert)
+        {
+            return string.Format("{0} [{1}]", cert.Issuer, cert.SerialNumber);
+        }
+
+        public static void signFile(string path, X509Certificate2 cert)
+        {
+            byte[] content = File.ReadAllBytes(path);
+            ContentInfo contentInfo = new ContentInfo(content);
+            // Detached, so the content is not embedded. The .p7s verifies only alongside the
+            // unchanged original file.
+            SignedCms cms = new SignedCms(contentInfo, true);
+            CmsSigner signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, cert);
+            signer.DigestAlgorithm = new Oid(CryptoConfig.MapNameToOID("SHA256"));
+            // Embeds every chain certificate except the root.
+            signer.IncludeOption = X509IncludeOption.WholeChain;
+            // Not silent, so Windows may prompt the user for key access or a PIN.
+            cms.ComputeSignature(signer, false);
+            byte[] encodedMessage = cms.Encode();
+            // An existing signature file with this name is overwritten.
+            File.WriteAllBytes(path + ".p7s", encodedMessage);
+        }
+
+        public static byte[] getTimestamp(byte[] content, long nonce, KPDFCore.Signer.TsaParameters tsa)
+        {
+            SHA256 hashalg = new SHA256Managed();
+            byte[] hash = hashalg.ComputeHash(content);
+            TimeStampRequestGenerator generator = new TimeStampRequestGenerator();
+            // Asks the authority to put its own certificate in the token.
+            generator.SetCertReq(true);
+            // Only the SHA-256 hash is sent, never the content. The nonce ties the response to
+            // this request.
+            TimeStampRequest request = generator.Generate(TspAlgorithms.Sha256, hash, BigInteger.ValueOf(nonce));
+            byte[] buffer = request.GetEncoded();
+            HttpWebRequest state = (HttpWebRequest)WebRequest.Create(tsa.Url);
+            state.Credentials = new NetworkCredential(tsa.Name, tsa.Password);
+            state.Method = "POST";
+            state.ContentType = "application/timestamp-query";
+            state.ContentLength = buffer.Length;
+            Stream requestStream = state.GetRequestStream();
+            requestStream.Write(buffer, 0, buffer.Length);
+            requestStream.Close();
+            HttpWebResponse response = (HttpWebResponse)state.GetResponse();
+            BufferedStream input = new BufferedStream(response.GetResponseStream());
+            TimeStampResponse response2 = new TimeStampResponse(input);
+            // PKIStatus 0 (granted) and 1 (granted with modifications) both carry a token. Any
+            // higher value is a refusal and is reported with the authority's text and failure
+            // bits.
+            if (response2.Status > 1)
+            {
+                throw new Exception(
+                    string.Format(
+                        "Razítko nevydáno [status: {0}]: message: {1} / failInfo: {2}",
+                        response2.Status,
+                        response2.GetStatusString(),
+                        response2.GetFailInfo()?.GetString())
+                );
+            }
+            input.Close();
+            // Returns the whole encoded response, status included, not only the token.
+            return response2.GetEncoded();
+        }
+
+        public static class Errors
+        {
+            public static string UnsupportedCertAlgo(string s)
+            {
+                return string.Concat("Nepodporovaný algoritmus podpisu (" + s, ")");
+            }
+        }
+    }
+}
