@@ -2,7 +2,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using KPDFCore.Signer;
+using static KPDFCore.Signer;
+using static DranoVio.Signer;
 
 
 namespace App.Timestamping
