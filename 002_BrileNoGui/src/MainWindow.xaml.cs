@@ -18,6 +18,7 @@ using System.ComponentModel;
 using System.Collections.ObjectModel;
 using Microsoft.Win32;
 using DranoVio;
+using DirSign.Signing;
 using Org.BouncyCastle.Utilities.Encoders;
 using PdfSigner = KPDFCore.Signer;
 
@@ -49,7 +50,7 @@ namespace BrileNoGui
             }
         }
 
-        ObservableCollection<Tools.FileHash> files = new ObservableCollection<Tools.FileHash>();
+        ObservableCollection<FileItem> files = new ObservableCollection<FileItem>();
 
         /// <summary>
         /// Remembers the last folder actually hashed; signing is enabled only while the path box
@@ -67,9 +68,9 @@ namespace BrileNoGui
             if (e.UserState.GetType() == typeof(string))
             {
                 AppendLog(e.UserState as string);
-            } else if (e.UserState.GetType() == typeof(Tools.FileHash))
+            } else if (e.UserState.GetType() == typeof(FileItem))
             {
-                files.Add(e.UserState as Tools.FileHash);
+                files.Add(e.UserState as FileItem);
             }
         }
         private void selectDir_Click(object sender, RoutedEventArgs e)
@@ -270,9 +271,9 @@ namespace BrileNoGui
                     MessageBox.Show("Přetáhněte na okno aplikace přesne jeden adresář.","Tohle nepůjde ...", MessageBoxButton.OK,MessageBoxImage.Asterisk);
                 } else
                 {
-                    // selectedCache is not updated here, so the TextChanged handler leaves Sign
-                    // disabled after a drop.
-                    selectedDir.Text = dropped[0];
+                    // Remembered as the hashed folder, as when picked in the dialog.
+                    selectedCache = dropped[0];
+                    selectedDir.Text = selectedCache;
                     StartHashingWorker();
                 }
             }
