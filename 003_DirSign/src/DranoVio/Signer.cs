@@ -59,6 +59,25 @@ namespace DranoVio
             return string.Format("{0} [{1}]", cert.Issuer, cert.SerialNumber);
         }
 
+        /// <summary>
+        /// The certificates of the user's personal store that have a private key and are valid
+        /// now; with several the user picks one. Null when there is none or the choice is
+        /// cancelled.
+        /// </summary>
+        public static X509Certificate2 pickCert()
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            X509Certificate2Collection valid = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            X509Certificate2Collection certs = new X509Certificate2Collection(Enumerable.ToArray(Enumerable.Where(iterateCast<X509Certificate2>(valid.GetEnumerator()), c => c.HasPrivateKey)));
+            store.Close();
+            if (certs.Count > 1)
+            {
+                certs = X509Certificate2UI.SelectFromCollection(certs, "Certifikát", "Vyberte certifikát pro podpis", X509SelectionFlag.SingleSelection);
+            }
+            return certs.Count == 0 ? null : certs[0];
+        }
+
         public static void signFile(string path, X509Certificate2 cert)
         {
             byte[] content = File.ReadAllBytes(path);

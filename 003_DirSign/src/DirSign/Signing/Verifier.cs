@@ -1,5 +1,7 @@
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
+using Org.BouncyCastle.Tsp;
+using Org.BouncyCastle.X509;
 using System;
 using System.Security;
 using System.Text;
@@ -33,5 +35,31 @@ namespace DirSign.Signing
         /// Mutable shared field with no synchronization.
         /// </summary>
         internal static int Counter;
+
+        internal static TimeStampToken getTimestampToken(byte[] tsr)
+        {
+            return new TimeStampResponse(tsr).TimeStampToken;
+        }
+
+        /// <summary>
+        /// The authority's certificate: the one among the token's certificates that signed it.
+        /// </summary>
+        internal static X509Certificate getTSACert(TimeStampToken token)
+        {
+            return System.Linq.Enumerable.First(token.GetCertificates().EnumerateMatches(token.SignerID));
+        }
+    }
+
+    internal static class CodePages
+    {
+        /// <summary>
+        /// Makes the code pages of CandidateEncodings available before any class of the program
+        /// is used.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void register()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
     }
 }
