@@ -100,8 +100,10 @@ namespace BrileNoTests
             Assert.Equal(new[] { 65001, 1250, 852, 28592 }, Verifier.CandidateEncodings.Select(e => e.CodePage));
         }
 
-        [Fact]
-        public void refusedTimestampThrows()
+        /// <summary>
+        /// Answers the next request on a free port with body, as an authority would.
+        /// </summary>
+        private static PdfSigner.TsaParameters answerOnce(byte[] body)
         {
             int port = freePort();
             var listener = new HttpListener();
@@ -110,15 +112,26 @@ namespace BrileNoTests
             Task.Run(() =>
             {
                 HttpListenerContext ctx = listener.GetContext();
-                byte[] body = new TimeStampResponseGenerator(null, TspAlgorithms.Allowed).GenerateFailResponse(PkiStatus.Rejection, PkiFailureInfo.BadAlg, "odmítnuto").GetEncoded();
                 ctx.Response.OutputStream.Write(body, 0, body.Length);
                 ctx.Response.Close();
+                listener.Stop();
             });
-            var tsa = new PdfSigner.TsaParameters { Url = string.Format("http://127.0.0.1:{0}/", port) };
+            return new PdfSigner.TsaParameters { Url = string.Format("http://127.0.0.1:{0}/", port) };
+        }
 
-            var exc = Assert.ThrowsAny<Exception>(() => Signer.getTimestamp(new byte[] { 1, 2, 3 }, 1, tsa));
+        [Fact]
+        public void refusedOrForeignTimestampThrows()
+        {
+            var refused = answerOnce(new TimeStampResponseGenerator(null, TspAlgorithms.Allowed).GenerateFailResponse(PkiStatus.Rejection, PkiFailureInfo.BadAlg, "odmítnuto").GetEncoded());
+            var exc = Assert.ThrowsAny<Exception>(() => Signer.getTimestamp(new byte[] { 1, 2, 3 }, 1, refused));
             Assert.Contains("Razítko nevydáno", exc.Message);
-            listener.Stop();
+
+            // A granted token for another signature and nonce, answered again.
+            int port = freePort();
+            TsaStub.Tsa.start(port, 10, null, null);
+            byte[] earlier = Signer.getTimestamp(new byte[] { 1, 2, 3 }, 1, new PdfSigner.TsaParameters { Url = string.Format("http://127.0.0.1:{0}/", port) });
+            var replayed = answerOnce(earlier);
+            Assert.ThrowsAny<TspValidationException>(() => Signer.getTimestamp(new byte[] { 4, 5, 6 }, 2, replayed));
         }
 
         [Fact]

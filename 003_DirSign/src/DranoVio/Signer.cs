@@ -131,6 +131,8 @@ namespace DranoVio
                         response2.GetFailInfo()?.GetString())
                 );
             }
+            // A token for another hash or nonce is refused, so a replayed one is never taken.
+            response2.Validate(request);
             input.Close();
             // Returns the whole encoded response, status included, not only the token.
             return response2.GetEncoded();
