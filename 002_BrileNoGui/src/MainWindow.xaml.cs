@@ -97,7 +97,7 @@ namespace BrileNoGui
 
         private void SetActiveControlsEnabled(bool enabled)
         {
-            selectDir.IsEnabled = evidenceNumber.IsEnabled = sign.IsEnabled = datePicker.IsEnabled = selectedDir.IsEnabled = enabled;
+            selectDir.IsEnabled = evidenceNumber.IsEnabled = sign.IsEnabled = datePicker.IsEnabled = selectedDir.IsEnabled = refresh.IsEnabled = AllowDrop = enabled;
         }
         /// <summary>
         /// Clears the list first so results from an earlier folder never mix with the new one;
