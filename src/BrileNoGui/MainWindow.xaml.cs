@@ -215,7 +215,6 @@ namespace BrileNoGui
                     // Masking the sign bit keeps the random nonce non-negative, as a timestamp
                     // request needs a positive integer.
                     long nonce = BitConverter.ToInt64(nonceBytes, 0) & long.MaxValue;
-                    string configFilepath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BrileNo.ini");
 
                     // The timestamp covers the signature file, not the protocol itself.
                     var tsr = DranoVio.Signer.getTimestamp(File.ReadAllBytes(proto + ".p7s"), nonce, config);

@@ -16,8 +16,7 @@ namespace BrileNoGui
             // FromVisual returns null until the visual is shown in a window, so this must be
             // called on a loaded window.
             var source = PresentationSource.FromVisual(visual) as HwndSource;
-            System.Windows.Forms.IWin32Window win = new OldWindow(source.Handle);
-            return win;
+            return new OldWindow(source.Handle);
         }
 
         /// <summary>

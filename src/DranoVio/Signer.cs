@@ -36,8 +36,8 @@ namespace DranoVio
         public static List<Org.BouncyCastle.X509.X509Certificate> getBcChain(X509Certificate2 cert)
         {
             X509Chain chain = X509Chain.Create();
-            bool flag = chain.Build(cert);
-            return Enumerable.ToList<Org.BouncyCastle.X509.X509Certificate>(getBcChainElements(chain));
+            chain.Build(cert);
+            return getBcChainElements(chain).ToList();
         }
 
         private static IEnumerable<Org.BouncyCastle.X509.X509Certificate> getBcChainElements(X509Chain chain)
@@ -69,7 +69,7 @@ namespace DranoVio
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection valid = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
-            X509Certificate2Collection certs = new X509Certificate2Collection(Enumerable.ToArray(Enumerable.Where(iterateCast<X509Certificate2>(valid.GetEnumerator()), c => c.HasPrivateKey)));
+            X509Certificate2Collection certs = new X509Certificate2Collection(iterateCast<X509Certificate2>(valid.GetEnumerator()).Where(c => c.HasPrivateKey).ToArray());
             store.Close();
             if (certs.Count > 1)
             {
@@ -142,7 +142,7 @@ namespace DranoVio
         {
             public static string UnsupportedCertAlgo(string s)
             {
-                return string.Concat("Nepodporovaný algoritmus podpisu (" + s, ")");
+                return "Nepodporovaný algoritmus podpisu (" + s + ")";
             }
         }
     }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using static KPDFCore.Signer;
-using static DranoVio.Signer;
 
 
 namespace App.Timestamping
@@ -19,20 +18,14 @@ namespace App.Timestamping
         /// </summary>
         static TimestampConfig()
         {
-            var err = Errors.UnsupportedCertAlgo;
-
             Crypto.secureAsRequired = "<SECRET_PLACEHOLDER>";
             // Volatile write keeps the secret assignment above ordered before it for threads
             // reading this field.
             Thread.VolatileWrite(ref Crypto.w, 0b01);
 
-            string file;
             var dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // Resolved beside the executing assembly, not the working directory.
-            var targetPath = Path.Combine(dir, "tsasettings.bin");
-            file = targetPath;
-            SettingsPath = file;
-
+            SettingsPath = Path.Combine(dir, "tsasettings.bin");
         }
     }
 }

@@ -3,6 +3,7 @@ using Microsoft.FSharp.Core;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509;
 using System;
+using System.Linq;
 using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -46,7 +47,7 @@ namespace DirSign.Signing
         /// </summary>
         internal static X509Certificate getTSACert(TimeStampToken token)
         {
-            return System.Linq.Enumerable.First(token.GetCertificates().EnumerateMatches(token.SignerID));
+            return token.GetCertificates().EnumerateMatches(token.SignerID).First();
         }
     }
 
