@@ -107,35 +107,35 @@ namespace DranoVio
             // this request.
             TimeStampRequest request = generator.Generate(TspAlgorithms.Sha256, hash, BigInteger.ValueOf(nonce));
             byte[] buffer = request.GetEncoded();
-            HttpWebRequest state = (HttpWebRequest)WebRequest.Create(tsa.Url);
-            state.Credentials = new NetworkCredential(tsa.Name, tsa.Password);
-            state.Method = "POST";
-            state.ContentType = "application/timestamp-query";
-            state.ContentLength = buffer.Length;
-            Stream requestStream = state.GetRequestStream();
+            HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(tsa.Url);
+            httpRequest.Credentials = new NetworkCredential(tsa.Name, tsa.Password);
+            httpRequest.Method = "POST";
+            httpRequest.ContentType = "application/timestamp-query";
+            httpRequest.ContentLength = buffer.Length;
+            Stream requestStream = httpRequest.GetRequestStream();
             requestStream.Write(buffer, 0, buffer.Length);
             requestStream.Close();
-            HttpWebResponse response = (HttpWebResponse)state.GetResponse();
-            BufferedStream input = new BufferedStream(response.GetResponseStream());
-            TimeStampResponse response2 = new TimeStampResponse(input);
+            HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse();
+            BufferedStream input = new BufferedStream(httpResponse.GetResponseStream());
+            TimeStampResponse response = new TimeStampResponse(input);
             // PKIStatus 0 (granted) and 1 (granted with modifications) both carry a token. Any
             // higher value is a refusal and is reported with the authority's text and failure
             // bits.
-            if (response2.Status > 1)
+            if (response.Status > 1)
             {
                 throw new Exception(
                     string.Format(
                         "Razítko nevydáno [status: {0}]: message: {1} / failInfo: {2}",
-                        response2.Status,
-                        response2.GetStatusString(),
-                        response2.GetFailInfo()?.GetString())
+                        response.Status,
+                        response.GetStatusString(),
+                        response.GetFailInfo()?.GetString())
                 );
             }
             // A token for another hash or nonce is refused, so a replayed one is never taken.
-            response2.Validate(request);
+            response.Validate(request);
             input.Close();
             // Returns the whole encoded response, status included, not only the token.
-            return response2.GetEncoded();
+            return response.GetEncoded();
         }
 
         public static class Errors

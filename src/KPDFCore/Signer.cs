@@ -22,7 +22,7 @@ namespace KPDFCore
         internal static class Crypto
         {
             internal static string secureAsRequired;
-            internal static int w;
+            internal static int secretSet;
         }
 
         public static TsaParameters loadEncryptedTsaSettings()

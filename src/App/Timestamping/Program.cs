@@ -21,7 +21,7 @@ namespace App.Timestamping
             Crypto.secureAsRequired = "<SECRET_PLACEHOLDER>";
             // Volatile write keeps the secret assignment above ordered before it for threads
             // reading this field.
-            Thread.VolatileWrite(ref Crypto.w, 0b01);
+            Thread.VolatileWrite(ref Crypto.secretSet, 0b01);
 
             var dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // Resolved beside the executing assembly, not the working directory.
