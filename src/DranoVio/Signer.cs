@@ -10,6 +10,7 @@ namespace DranoVio
     using System.Security.Cryptography.Pkcs;
     using System.Security.Cryptography.X509Certificates;
     using KPDFCore;
+    using Org.BouncyCastle.Asn1.Cmp;
     using Org.BouncyCastle.Math;
     using Org.BouncyCastle.Tsp;
     using Org.BouncyCastle.X509;
@@ -121,7 +122,7 @@ namespace DranoVio
             // PKIStatus 0 (granted) and 1 (granted with modifications) both carry a token. Any
             // higher value is a refusal and is reported with the authority's text and failure
             // bits.
-            if (response.Status > 1)
+            if (response.Status > (int)PkiStatus.GrantedWithMods)
             {
                 throw new Exception(
                     string.Format(
