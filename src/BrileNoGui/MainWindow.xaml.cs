@@ -60,7 +60,7 @@ namespace BrileNoGui
         Random rnd = new Random(DateTime.Now.Millisecond);
 
         /// <summary>
-        /// The worker reports two kinds of state: strings go to the log and FileHash items go to
+        /// The worker reports two kinds of state: strings go to the log and FileItem rows go to
         /// the list. Any other type is ignored.
         /// </summary>
         private void progressChanged (object sender, ProgressChangedEventArgs e)
